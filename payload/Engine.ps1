@@ -147,7 +147,7 @@ function Install-Environment([bool]$WithApps) {
         if (-not $path) { Step "$key を導入しています（$($Tools[$key].winget)）。"; Install-Package $Tools[$key].winget; $path = Find-Named $key }
         $paths[$key] = $path
     }
-    foreach ($key in 'python', 'node', 'npm') { if (-not $paths[$key]) { throw "INSTALL_INCOMPLETE: $key が見つかりません。Windowsを再起動してから再開してください。" } }
+    foreach ($key in 'python', 'node', 'npm') { if (-not $paths[$key]) { throw "INSTALL_INCOMPLETE: $key が見つかりません。ログを確認してください。" } }
     Step 'Pythonの文書処理ライブラリを確認しています。'
     $env:PYTHONPATH = $PythonLib
     Run $paths.python @('-c', 'import openpyxl, docx, matplotlib, reportlab, pypdf') | Out-Null

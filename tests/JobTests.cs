@@ -39,5 +39,30 @@ namespace Tests {
    Assert.Equal(0,Launcher.Run(root,"--render-preview"));
    foreach(var name in new[]{"setup-preview.png","setup-preview-1.png","setup-preview-2.png","setup-preview-3.png","setup-preview-4.png"})Assert.True(File.Exists(Path.Combine(root,name)),name);
   }
+  [Fact] public void DiagnoseReportsThisMachineAndInstallsNothing(){
+   string root=Launcher.NewRoot();
+   Assert.Equal(0,Launcher.Run(root,"--diagnose"));
+   Assert.Equal("diagnosed",Program.Text(Launcher.Json(root,"status.json"),"state"));
+   var tools=(Dictionary<string,object>)Launcher.Json(root,"diagnostics.json")["tools"];
+   Assert.Contains("Python",Program.Text((Dictionary<string,object>)tools["python"],"version"));
+   Assert.Contains("終了: diagnosed",File.ReadAllText(Path.Combine(root,"headless-output.txt")));
+   Assert.False(File.Exists(Path.Combine(root,"environment.json")));
+  }
+  [Fact] public void UiTestDiagnosesThroughTheWindow(){
+   string root=Launcher.NewRoot();
+   Assert.Equal(0,Launcher.Run(root,"--ui-test"));
+   Assert.True(SetupPolicy.Flag(Launcher.Json(root,"ui-test.json"),"ok"));
+  }
+  // pause.request, made while the engine works, stops it at its next step with exit 0.
+  [Fact] public void PauseRequestStopsARunAtTheNextStep(){
+   string root=Launcher.NewRoot(),status=Path.Combine(root,"status.json");
+   using(var p=Launcher.Start(root,"--diagnose")){
+    while(!p.HasExited&&!(File.Exists(status)&&File.ReadAllText(status).Contains("running")))System.Threading.Thread.Sleep(20);
+    File.WriteAllText(Path.Combine(root,"pause.request"),"pause");p.WaitForExit();
+    Assert.Equal(0,p.ExitCode);
+   }
+   Assert.Equal("paused",Program.Text(Launcher.Json(root,"status.json"),"state"));
+   Assert.False(File.Exists(Path.Combine(root,"diagnostics.json")));
+  }
  }
 }
