@@ -454,9 +454,9 @@ namespace ClaudeEnvironment {
                 List<string> selected = SelectedKeys();
                 // This file is read back on the next launch to restore the selection and
                 // workspace.
-                Program.WriteJson(Path.Combine(Program.Root, "request.json"), new { apps = selected, acceptedConsent = consent.Checked, cleanTests = new string[0], workspace = workspace });
+                Program.WriteJson(Path.Combine(Program.Root, "request.json"), new { apps = selected, consent = consent.Checked, tests = new string[0], workspace = workspace });
                 savedContext = CurrentContext();
-                Program.WriteJson(Path.Combine(Program.Root, "status.json"), new { state = "starting", current = "開始しています。", error = "", softwareReady = false, version = "0.1.0-rc.1" });
+                Program.WriteJson(Path.Combine(Program.Root, "status.json"), new { state = "starting", current = "開始しています。", error = "", softwareReady = false, release = "0.1.0-rc.1" });
                 lastState = "starting";
                 if (mode == "Install") Program.InstallOwnLauncher();
                 // busy is set only after the request and status files are written and the launcher
@@ -480,7 +480,7 @@ namespace ClaudeEnvironment {
                 progress.Style = ProgressBarStyle.Continuous;
                 // If even the failure status cannot be written, the error is ignored;
                 // launcherFailure still carries it to the screen.
-                if (setupStatusSaved) try { Program.WriteJson(Path.Combine(Program.Root, "status.json"), new { state = "failed", current = "処理を開始できませんでした。", error = ex.Message, softwareReady = false, version = "0.1.0-rc.1" }); } catch { }
+                if (setupStatusSaved) try { Program.WriteJson(Path.Combine(Program.Root, "status.json"), new { state = "failed", current = "処理を開始できませんでした。", error = ex.Message, softwareReady = false, release = "0.1.0-rc.1" }); } catch { }
                 RefreshStatus();
                 MessageBox.Show(this, "処理を開始できませんでした。\n\n" + ex.Message + "\n\n" + SetupPolicy.Recovery(ex.Message), "開始できませんでした", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }

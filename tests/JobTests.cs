@@ -64,5 +64,43 @@ namespace Tests {
    Assert.Equal("paused",Program.Text(Launcher.Json(root,"status.json"),"state"));
    Assert.False(File.Exists(Path.Combine(root,"diagnostics.json")));
   }
+  [Fact] public void InstallRefusesWithoutConsentThenSetsUpTheChosenApps(){
+   string root=Launcher.NewRoot();
+   Assert.Equal(1,Launcher.Run(root,"--install"));
+   Assert.Equal(1,Launcher.Run(root,"--install --accept-installation"));
+   Assert.Contains("consent is required",File.ReadAllText(Path.Combine(root,"launcher-error.txt")));
+   Assert.False(File.Exists(Path.Combine(root,"environment.json")));
+   Program.WriteJson(Path.Combine(root,"request.json"),new{apps=new[]{"pandoc"},consent=true,tests=new string[0],workspace=Path.Combine(root,"work")});
+   Assert.Equal(0,Launcher.Run(root,"--install --accept-installation"));
+   Assert.Equal("software_ready",Program.Text(Launcher.Json(root,"status.json"),"state"));
+   Assert.Equal("PASS",Launcher.Tests(root)["pandoc"]);
+   Assert.True(File.Exists(Path.Combine(root,"command-registration.json"))&&Directory.Exists(Path.Combine(root,"work")));
+  }
+ }
+ // One working environment, made by --runtime-only, serves the jobs that need a finished setup.
+ public class RuntimeFixture { public readonly string Root=Launcher.NewRoot(); public readonly int Code; public RuntimeFixture(){Code=Launcher.Run(Root,"--runtime-only --accept-installation");} }
+ public class SetupJobTests : IClassFixture<RuntimeFixture> {
+  static readonly string[] Required={"imports","csv-xlsx","docx-pptx","pdf","image-chart","claude-launch","git-rg-jq","browser-interaction"};
+  readonly string root;
+  public SetupJobTests(RuntimeFixture setup){Assert.Equal(0,setup.Code);root=setup.Root;}
+  [Fact] public void RuntimeOnlyVerifiesWithoutTouchingTheUserPath(){
+   var status=Launcher.Json(root,"status.json");
+   Assert.Equal("software_ready",Program.Text(status,"state"));
+   Assert.True(SetupPolicy.VerificationMatches(status,Launcher.Json(root,"verification/results.json"),Required));
+   Assert.True(File.Exists(Path.Combine(root,"environment.json")));
+   Assert.False(File.Exists(Path.Combine(root,"command-registration.json")));
+  }
+  [Fact] public void VerifyRerunsTheChecksAndABrokenToolFailsItsCheck(){
+   Assert.Equal(0,Launcher.Run(root,"--verify"));
+   Assert.True(SetupPolicy.VerificationMatches(Launcher.Json(root,"status.json"),Launcher.Json(root,"verification/results.json"),Required));
+   string file=Path.Combine(root,"environment.json"),saved=File.ReadAllText(file);
+   try{
+    var environment=Launcher.Json(root,"environment.json");((Dictionary<string,object>)environment["tools"])["jq"]="/bin/false";Program.WriteJson(file,environment);
+    Assert.Equal(1,Launcher.Run(root,"--verify"));
+    var status=Launcher.Json(root,"status.json");
+    Assert.Equal("failed",Program.Text(status,"state"));Assert.StartsWith("VERIFY_FAILED",Program.Text(status,"error"));Assert.Contains("git-rg-jq",Program.Text(status,"error"));
+    Assert.Equal("FAIL",Launcher.Tests(root)["git-rg-jq"]);Assert.Equal("PASS",Launcher.Tests(root)["pdf"]);
+   }finally{File.WriteAllText(file,saved);}
+  }
  }
 }
