@@ -87,7 +87,7 @@ function Find-Named([string]$Key) { $t = $Tools[$Key]; Find-Tool $t.names @($t.d
 function Find-Claude { Find-Tool @('claude') @('%USERPROFILE%\.local\bin') }
 function Find-App([string]$Key) {
     $app = $Catalog | Where-Object { $_.key -eq $Key }
-    $path = Find-Tool @($app.command) @($app.paths)
+    $path = Find-Tool @($app.command) @($app.paths) $false
     if (-not $path) { throw "$($app.command) が見つかりません。" }
     $path
 }
@@ -235,7 +235,7 @@ image = plt.imread("chart.png")
 assert image.shape[0] > 100 and image.std() > 0, image.shape
 print("chart.png", image.shape)
 '@ }
-    'claude-launch' = { Expect (Need $Setup.tools.claude @('--version')) '\d+\.\d+' }
+    'claude-launch' = { $text = Expect (Need $Setup.tools.claude @('--version')) '\d+\.\d+'; Script 'claude-version.txt' $text | Out-Null; $text }
     'git-rg-jq' = {
         $repo = [IO.Path]::Combine((Get-Location).Path, 'repo'); [void][IO.Directory]::CreateDirectory($repo)
         [IO.File]::WriteAllText([IO.Path]::Combine($repo, 'note.txt'), "needle 42`n", $Utf8)
