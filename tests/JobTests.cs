@@ -102,5 +102,20 @@ namespace Tests {
     Assert.Equal("FAIL",Launcher.Tests(root)["git-rg-jq"]);Assert.Equal("PASS",Launcher.Tests(root)["pdf"]);
    }finally{File.WriteAllText(file,saved);}
   }
+  [Fact] public void OpenTerminalRefusesBeforeSetupThenOpensInTheWorkspace(){
+   string fresh=Launcher.NewRoot();
+   using(var p=Launcher.Start(fresh,"--open-terminal")){
+    // The refusal is a message box for the person at the PC; Enter dismisses it.
+    Process.Start("xdotool","search --sync --onlyvisible --name \"Claude Code\" windowfocus --sync key Return").WaitForExit(60000);
+    Assert.True(p.WaitForExit(60000));Assert.Equal(1,p.ExitCode);
+   }
+   Assert.Contains("先にセットアップを完了してください。",File.ReadAllText(Path.Combine(fresh,"launcher-error.txt")));
+   using(var p=Launcher.Start(root,"--open-terminal",true)){
+    p.StandardInput.WriteLine("Get-Location; python -c 'import docx, openpyxl; print(6*7)'; node -e 'console.log(6*8)'; git --version; rg --version; jq --version; claude --version; exit");p.StandardInput.Close();
+    string output=p.StandardOutput.ReadToEnd();p.WaitForExit();
+    Assert.Equal(0,p.ExitCode);
+    foreach(var expected in new[]{Path.Combine(root,"test-workspace"),"42","48","git version","ripgrep","jq-","(stand-in)"})Assert.Contains(expected,output);
+   }
+  }
  }
 }
