@@ -1,4 +1,4 @@
-# Opens the person's console for the launcher, in the workspace with the working environment of
+﻿# Opens the person's console for the launcher, in the workspace with the working environment of
 # ROOT/environment.json on PATH: -Action Claude starts the CLI, Login its sign-in, Terminal leaves a prompt.
 param(
     [Parameter(Mandatory = $true)][string]$Root,

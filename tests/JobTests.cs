@@ -52,6 +52,7 @@ namespace Tests {
    string root=Launcher.NewRoot();
    Assert.Equal(0,Launcher.Run(root,"--ui-test"));
    Assert.True(SetupPolicy.Flag(Launcher.Json(root,"ui-test.json"),"ok"));
+   var request=Launcher.Json(root,"request.json");Assert.True(request.ContainsKey("consent")&&request.ContainsKey("tests"));
   }
   // pause.request, made while the engine works, stops it at its next step with exit 0.
   [Fact] public void PauseRequestStopsARunAtTheNextStep(){
