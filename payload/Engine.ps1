@@ -168,7 +168,7 @@ function Install-Environment([bool]$WithApps) {
         $winget = Find-Winget
         foreach ($app in $Selected) {
             Step "$($app.label) を確認しています。"
-            if (-not ($winget -and (Test-Package $winget $app.wingetId))) { Step "$($app.label) を導入しています（WinGet）。"; Install-Package $app.wingetId; $winget = Find-Winget }
+            if (-not ($winget -and (Test-Package $winget $app.wingetId))) { Step "$($app.label) を導入しています（WinGet）。"; Install-Package $app.wingetId }
         }
         Step 'claude起動用フォルダをユーザーPATHへ登録しています。'
         $folder = [IO.Path]::GetDirectoryName($claude)
