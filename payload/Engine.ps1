@@ -263,7 +263,7 @@ const { chromium } = require('playwright-core');
     'ocr' = {
         Py 'ocr.py' "import matplotlib`nmatplotlib.use('Agg')`nimport matplotlib.pyplot as plt`nf = plt.figure(figsize=(6, 1.5)); f.text(0.05, 0.3, 'OCR CHECK 2468', fontsize=40); f.savefig('ocr.png', dpi=100, facecolor='white')" | Out-Null
         Need (Find-App 'tesseract') @('ocr.png', 'ocr') | Out-Null
-        Expect ([IO.File]::ReadAllText([IO.Path]::Combine((Get-Location).Path, 'ocr.txt'))) 'OCR CHECK 2468'
+        Expect (Get-Content -Raw -Encoding UTF8 'ocr.txt') 'OCR CHECK 2468'
     }
     'office-render' = {
         Py 'office.py' "import docx`nd = docx.Document(); d.add_paragraph('Office render 1357'); d.save('office.docx')" | Out-Null
@@ -276,9 +276,9 @@ const { chromium } = require('playwright-core');
         Py 'audio.py' "import wave`nw = wave.open('tone.wav'); seconds = w.getnframes() / w.getframerate()`nassert 0.9 < seconds < 1.1, seconds`nprint('tone.wav', seconds)"
     }
     'pandoc' = {
-        [IO.File]::WriteAllText([IO.Path]::Combine((Get-Location).Path, 'sample.md'), "# 確認`n`n**pandoc** sample`n", $Utf8)
+        Script 'sample.md' "# 確認`n`n**pandoc** sample`n" | Out-Null
         Need (Find-App 'pandoc') @('sample.md', '-o', 'sample.html') | Out-Null
-        Expect ([IO.File]::ReadAllText([IO.Path]::Combine((Get-Location).Path, 'sample.html'))) '<strong>pandoc</strong>'
+        Expect (Get-Content -Raw -Encoding UTF8 'sample.html') '<strong>pandoc</strong>'
     }
 }
 $Optional = @{ tesseract = 'ocr'; libreoffice = 'office-render'; ffmpeg = 'audio'; pandoc = 'pandoc' }
