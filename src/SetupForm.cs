@@ -551,7 +551,7 @@ namespace ClaudeEnvironment {
             if (!busy) progress.Value = assessment.SoftwareVerified ? 100 : 0;
             UpdateControls();
             if (!initializing) {
-                var completion = new { schema = 1, context = CurrentContext(), softwareReady = assessment.SoftwareVerified, authenticated = assessment.Authenticated, completed = assessment.CustomerConfirmed, operationVerified = true, restartRequired = assessment.RestartRequired, runUpdatedAt = Program.Text(status, "updatedAt"), totalTaskCount = applicableCount, confirmedTaskCount = confirmedCount };
+                var completion = new { schema = 1, context = CurrentContext(), softwareReady = assessment.SoftwareVerified, authenticated = assessment.Authenticated, completed = assessment.CustomerConfirmed, operationVerified = assessment.CustomerConfirmed, restartRequired = assessment.RestartRequired, runUpdatedAt = Program.Text(status, "updatedAt"), totalTaskCount = applicableCount, confirmedTaskCount = confirmedCount };
                 string doneJson = Program.Json.Serialize(completion);
                 // The timer calls this every 750 ms, so completion.json is rewritten only when its
                 // serialized content changes. persistedCompletion is updated only after a

@@ -53,6 +53,8 @@ namespace Tests {
    Assert.Equal(0,Launcher.Run(root,"--ui-test"));
    Assert.True(SetupPolicy.Flag(Launcher.Json(root,"ui-test.json"),"ok"));
    var request=Launcher.Json(root,"request.json");Assert.True(request.ContainsKey("consent")&&request.ContainsKey("tests"));
+   // A diagnosis verifies nothing, so the window's completion record must not claim it.
+   Assert.False(SetupPolicy.Flag(Launcher.Json(root,"completion.json"),"operationVerified"));
   }
   // pause.request, made while the engine works, stops it at its next step with exit 0.
   [Fact] public void PauseRequestStopsARunAtTheNextStep(){
