@@ -335,7 +335,7 @@ namespace ClaudeEnvironment {
         string CurrentContext() {
             // The hash covers the version, payload folder name, workspace and selected keys.
             // Changing any of them invalidates saved confirmations and disables Verify.
-            return Program.Hash(Program.Utf8.GetBytes(SetupPolicy.SelectionContext("0.1.0-rc.1", Path.GetFileName(Program.Payload), workspace, SelectedKeys())));
+            return Program.Hash(Program.Utf8.GetBytes(SetupPolicy.SelectionContext(Program.Release, Path.GetFileName(Program.Payload), workspace, SelectedKeys())));
         }
 
         bool TaskApplies(InitialTask task) {
@@ -456,7 +456,7 @@ namespace ClaudeEnvironment {
                 // workspace.
                 Program.WriteJson(Path.Combine(Program.Root, "request.json"), new { apps = selected, consent = consent.Checked, tests = new string[0], workspace = workspace });
                 savedContext = CurrentContext();
-                Program.WriteJson(Path.Combine(Program.Root, "status.json"), new { state = "starting", current = "開始しています。", error = "", softwareReady = false, release = "0.1.0-rc.1" });
+                Program.WriteJson(Path.Combine(Program.Root, "status.json"), new { state = "starting", current = "開始しています。", error = "", softwareReady = false, release = Program.Release });
                 lastState = "starting";
                 if (mode == "Install") Program.InstallOwnLauncher();
                 // busy is set only after the request and status files are written and the launcher
@@ -480,7 +480,7 @@ namespace ClaudeEnvironment {
                 progress.Style = ProgressBarStyle.Continuous;
                 // If even the failure status cannot be written, the error is ignored;
                 // launcherFailure still carries it to the screen.
-                if (setupStatusSaved) try { Program.WriteJson(Path.Combine(Program.Root, "status.json"), new { state = "failed", current = "処理を開始できませんでした。", error = ex.Message, softwareReady = false, release = "0.1.0-rc.1" }); } catch { }
+                if (setupStatusSaved) try { Program.WriteJson(Path.Combine(Program.Root, "status.json"), new { state = "failed", current = "処理を開始できませんでした。", error = ex.Message, softwareReady = false, release = Program.Release }); } catch { }
                 RefreshStatus();
                 MessageBox.Show(this, "処理を開始できませんでした。\n\n" + ex.Message + "\n\n" + SetupPolicy.Recovery(ex.Message), "開始できませんでした", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
@@ -540,7 +540,7 @@ namespace ClaudeEnvironment {
             lastState = Program.Text(status, "state");
             int applicableCount = 0, confirmedCount = 0;
             foreach (InitialTask task in initialTasks) if (TaskApplies(task)) { applicableCount++; if (task.Check.Checked) confirmedCount++; }
-            assessment = SetupPolicy.Assess(status, result, "0.1.0-rc.1", busy, CurrentContext() == savedContext, File.Exists(Path.Combine(Program.Root, "environment.json")), RequiredTests(), applicableCount, confirmedCount);
+            assessment = SetupPolicy.Assess(status, result, Program.Release, busy, CurrentContext() == savedContext, File.Exists(Path.Combine(Program.Root, "environment.json")), RequiredTests(), applicableCount, confirmedCount);
             string current = Program.Text(status, "current"); stage.Text = String.IsNullOrEmpty(current) ? assessment.Message : current; summary.Text = assessment.Message + "\n" + assessment.NextAction;
             recovery.Text = assessment.NextAction; if (!String.IsNullOrEmpty(readError)) recovery.Text = "確認記録を読み取れません。サポート用記録とログを確認してください。";
             // Whole minutes plus the seconds part; for example, 125 seconds is shown as 2分 5秒.
