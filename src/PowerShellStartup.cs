@@ -31,11 +31,11 @@ namespace ClaudeEnvironment {
    return "";
   }
   public static ProcessStartInfo ScriptInfo(string shell,string script,string arguments,bool interactive,Dictionary<string,object> state){
-   string process=ProcessPolicy(state);
+   string policy=ProcessPolicy(state);
    // Interactive consoles stay open with -NoExit. Background runs use -NonInteractive so a prompt
    // fails instead of hanging.
    string args="-NoLogo -NoProfile "+(interactive?"-NoExit":"-NonInteractive");
-   if(process.Length>0)args+=" -ExecutionPolicy "+process;
+   if(policy.Length>0)args+=" -ExecutionPolicy "+policy;
    ProcessStartInfo info=new ProcessStartInfo(shell,args+" -File "+Program.Quote(script)+arguments){UseShellExecute=false,CreateNoWindow=!interactive};
    // Output is redirected only for background runs. An interactive console writes to its own
    // window.

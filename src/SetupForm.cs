@@ -366,12 +366,12 @@ namespace ClaudeEnvironment {
             try {
                 foreach (InitialTask task in initialTasks) task.Check.Checked = false;
                 string file = Path.Combine(Program.Root, "confirmations.json"); if (!File.Exists(file)) return;
-                Dictionary<string, object> payload = Program.ReadJson(file);
+                Dictionary<string, object> record = Program.ReadJson(file);
                 // A record is used only when both the schema and the selection context match. If
                 // either differs, every checkbox stays cleared, so checks from another selection
                 // or workspace are never shown.
-                if (Program.Text(payload, "schema") != "2" || Program.Text(payload, "context") != CurrentContext()) return;
-                object tasks; if (!payload.TryGetValue("tasks", out tasks)) return; Dictionary<string, object> values = tasks as Dictionary<string, object>; if (values == null) return;
+                if (Program.Text(record, "schema") != "2" || Program.Text(record, "context") != CurrentContext()) return;
+                object tasks; if (!record.TryGetValue("tasks", out tasks)) return; Dictionary<string, object> values = tasks as Dictionary<string, object>; if (values == null) return;
                 // A task whose dependencies are not selected always shows as unchecked, even if
                 // the file marks it true.
                 foreach (InitialTask task in initialTasks) task.Check.Checked = TaskApplies(task) && SetupPolicy.Flag(values, task.Id);
@@ -430,14 +430,14 @@ namespace ClaudeEnvironment {
 
         void OpenLatestVerification() {
             if (busy) throw new InvalidOperationException("現在の処理が終わってから確認結果を開いてください。進行中は記録を確認できます。");
-            string directory = Path.Combine(Program.Root, "verification"); string result = Path.Combine(directory, "results.json");
-            if (!File.Exists(result)) throw new InvalidOperationException("まだ動作確認結果がありません。先にセットアップを実行してください。");
-            Dictionary<string, object> values = Program.ReadJson(result); Dictionary<string, object> status = Program.ReadJson(Path.Combine(Program.Root, "status.json"));
-            DateTimeOffset runStarted, checkedAt;
+            string directory = Path.Combine(Program.Root, "verification"); string resultFile = Path.Combine(directory, "results.json");
+            if (!File.Exists(resultFile)) throw new InvalidOperationException("まだ動作確認結果がありません。先にセットアップを実行してください。");
+            Dictionary<string, object> result = Program.ReadJson(resultFile); Dictionary<string, object> status = Program.ReadJson(Path.Combine(Program.Root, "status.json"));
+            DateTimeOffset started, checkedAt;
             // Samples are opened only when their checkedAt is not earlier than the current run's
             // startedAt. Missing or unparsable times are treated as stale.
-            if (!DateTimeOffset.TryParse(Program.Text(status, "startedAt"), out runStarted) || !DateTimeOffset.TryParse(Program.Text(values, "checkedAt"), out checkedAt) || checkedAt < runStarted) throw new InvalidOperationException("保存されているサンプルは前回の結果です。今回の動作確認を実行してください。現在の問題はログで確認できます。");
-            string artifact = Program.Text(values, "artifactDirectory"); if (!String.IsNullOrEmpty(artifact)) directory = Program.Contained(directory, artifact);
+            if (!DateTimeOffset.TryParse(Program.Text(status, "startedAt"), out started) || !DateTimeOffset.TryParse(Program.Text(result, "checkedAt"), out checkedAt) || checkedAt < started) throw new InvalidOperationException("保存されているサンプルは前回の結果です。今回の動作確認を実行してください。現在の問題はログで確認できます。");
+            string artifact = Program.Text(result, "artifactDirectory"); if (!String.IsNullOrEmpty(artifact)) directory = Program.Contained(directory, artifact);
             if (!Directory.Exists(directory)) throw new DirectoryNotFoundException("今回の確認結果フォルダが見つかりません。動作を再確認してください。");
             Program.OpenFolder(directory);
         }
@@ -445,12 +445,12 @@ namespace ClaudeEnvironment {
         void Start(string mode) {
             if (busy) return;
             if (mode == "Install" && !consent.Checked) { MessageBox.Show(this, "導入内容と利用条件を確認して、同意にチェックしてください。", "導入前の確認"); return; }
-            bool setupStatusSaved = false;
+            bool runPrepared = false;
             try {
                 // The flag turns true only after PrepareRun returns. The catch block rewrites
                 // status.json as failed only in that case, so a launch that fails earlier leaves
                 // the previous run's status alone.
-                ProcessStartInfo info = Program.EngineInfo(mode); Program.PrepareRun(); setupStatusSaved = true; launcherFailure = "";
+                ProcessStartInfo info = Program.EngineInfo(mode); Program.PrepareRun(); runPrepared = true; launcherFailure = "";
                 List<string> selected = SelectedKeys();
                 // This file is read back on the next launch to restore the selection and
                 // workspace.
@@ -480,7 +480,7 @@ namespace ClaudeEnvironment {
                 progress.Style = ProgressBarStyle.Continuous;
                 // If even the failure status cannot be written, the error is ignored;
                 // launcherFailure still carries it to the screen.
-                if (setupStatusSaved) try { Program.WriteJson(Path.Combine(Program.Root, "status.json"), new { state = "failed", current = "処理を開始できませんでした。", error = ex.Message, softwareReady = false, release = Program.Release }); } catch { }
+                if (runPrepared) try { Program.WriteJson(Path.Combine(Program.Root, "status.json"), new { state = "failed", current = "処理を開始できませんでした。", error = ex.Message, softwareReady = false, release = Program.Release }); } catch { }
                 RefreshStatus();
                 MessageBox.Show(this, "処理を開始できませんでした。\n\n" + ex.Message + "\n\n" + SetupPolicy.Recovery(ex.Message), "開始できませんでした", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
