@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -12,7 +11,7 @@ using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using System.Diagnostics;
 using System.IO.Compression;
-using Microsoft.Win32;using System.Text.RegularExpressions;
+using System.Text.RegularExpressions;
 
 namespace ClaudeEnvironment {
  internal static class Program {
